@@ -29,7 +29,7 @@ namespace ElleLin
 
   public class AgentForm : Form
   {
-    private const string Api = "https://ellelin.example";
+    private static readonly string Api = Environment.GetEnvironmentVariable("AGENT_API") ?? "https://ellelin.example";
     private TextBox codeBox;
     private Label status;
     private Timer timer;
@@ -50,7 +50,7 @@ namespace ElleLin
       MaximizeBox = false;
       StartPosition = FormStartPosition.CenterScreen;
 
-      var title = new Label { Text = "Çocuk PC ajanı", Left = 24, Top = 20, Width = 420, Font = new Font("Segoe UI", 16, FontStyle.Bold), ForeColor = Color.White };
+      var title = new Label { Text = "Çocuk PC ajanı", Left = 24, Top = 20, Width = 420, Height = 36, Font = new Font("Segoe UI", 16, FontStyle.Bold), ForeColor = Color.White };
       var hint = new Label { Text = "Ebeveyn panelindeki Windows eşleme kodunu yazın (ör. 903441).", Left = 24, Top = 58, Width = 420, ForeColor = Color.White };
       codeBox = new TextBox { Left = 24, Top = 90, Width = 220, Text = "903441" };
       var btn = new Button { Text = "Bağlan", Left = 256, Top = 88, Width = 120, Height = 28, BackColor = Color.FromArgb(26, 138, 130), ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
