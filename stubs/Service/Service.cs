@@ -98,8 +98,9 @@ namespace Stubs
       else
       {
         var token = Guid.NewGuid().ToString("N");
-        Devices[token] = (Text(fields, "name"), Text(fields, "kind"));
-        Console.WriteLine("paired: " + Text(fields, "name") + " (" + Text(fields, "kind") + ")");
+        var device = (Name: Text(fields, "name"), Kind: Text(fields, "kind"));
+        Devices[token] = device;
+        Console.WriteLine("paired: " + device.Name + " (" + device.Kind + ")");
         Reply(context, 200, new { token });
       }
     }
