@@ -160,7 +160,8 @@ namespace ElleLin
       if (body != null)
       {
         var data = Encoding.UTF8.GetBytes(body);
-        req.GetRequestStream().Write(data, 0, data.Length);
+        using (var stream = req.GetRequestStream())
+          stream.Write(data, 0, data.Length);
       }
       try
       {
